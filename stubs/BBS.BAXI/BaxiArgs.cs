@@ -1,4 +1,5 @@
-// Stand-in for the vendor's BBS.BAXI terminal library: the arguments of its requests.
+// Stand-in for the vendor's BBS.BAXI terminal library and the card terminal behind it: the arguments
+// of its requests.
 namespace BBS.BAXI
 {
     /// <summary>

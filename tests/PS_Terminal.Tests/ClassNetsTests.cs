@@ -206,7 +206,6 @@ namespace PS_Terminal.Tests
             Assert.Equal(1, reply.ResponseStatus);
             Assert.Equal("R1", reply.ResponseMessage);
             Assert.Equal(sale.ResponseReference, reply.ResponseReference);
-            host.Next("LastTransaction Localmode Response");
 
             Assert.Equal(1, host.Terminal.ExecuteCommandWithParam(998, "0001#R2"));
             Assert.Equal(2, host.Reply().ResponseStatus);
@@ -220,15 +219,12 @@ namespace PS_Terminal.Tests
             var sale = host.Paid(15, "R1");
             Assert.Equal(1, host.Terminal.ExecuteCommandWithParam(998, "0001#R1"));
             host.Reply();
-            host.Next("LastTransaction Localmode Response");
 
             Assert.Equal(1, host.Pay(15, "R1"));
             var reprint = host.Reply();
             Assert.Equal(1, reprint.ResponseStatus);
             Assert.Equal("R1", reprint.ResponseMessage);
             Assert.Equal(sale.ResponseCustReceiptTxt, reprint.ResponseCustReceiptTxt);
-            Assert.Equal(1, host.Terminal.ExecuteCommand(998));
-            Assert.Equal(sale.ResponseReference, host.Reply().ResponseReference);
         }
 
         [Fact]

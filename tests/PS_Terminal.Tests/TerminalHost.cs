@@ -10,7 +10,7 @@ using Xunit;
 
 namespace PS_Terminal.Tests
 {
-    public record Message(CBKMessageType Type, string Text, DialogOptionsType Options, PP_MessageStruct Reply);
+    public record Message(CBKMessageType Type, string Text, DialogOptionsType Options, PP_MessageStruct Reply, Thread From);
 
     /// <summary>
     /// Does the point-of-sale host's part: registers a callback that collects every message, and
@@ -34,7 +34,7 @@ namespace PS_Terminal.Tests
                 var reply = cmd.PtrMessageStruct == IntPtr.Zero ? default : Marshal.PtrToStructure<PP_MessageStruct>(cmd.PtrMessageStruct);
                 lock (messages)
                 {
-                    messages.Add(new Message((CBKMessageType)cmd.ResponseCommand, Marshal.PtrToStringBSTR(cmd.PtrResponseString), cmd.DialogOptions, reply));
+                    messages.Add(new Message((CBKMessageType)cmd.ResponseCommand, Marshal.PtrToStringBSTR(cmd.PtrResponseString), cmd.DialogOptions, reply, Thread.CurrentThread));
                 }
                 return 1;
             };
@@ -74,7 +74,10 @@ namespace PS_Terminal.Tests
             return Next(m => m.Type == CBKMessageType.ResponseOnCommand).Reply;
         }
 
-        /// <summary>Waits for the next message, after those already taken, that matches.</summary>
+        /// <summary>
+        /// Waits for the next message, after those already taken, that matches, and for the
+        /// terminal's thread that sent it to finish handling that event.
+        /// </summary>
         public Message Next(Func<Message, bool> match)
         {
             Message found = null;
@@ -93,6 +96,10 @@ namespace PS_Terminal.Tests
                 }
             }, TimeSpan.FromSeconds(20));
             Assert.True(arrived, "Awaited message did not come. Messages:\n" + Log);
+            if (found.From != Thread.CurrentThread)
+            {
+                found.From.Join(TimeSpan.FromSeconds(20));
+            }
             return found;
         }
 
