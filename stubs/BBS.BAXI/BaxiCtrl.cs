@@ -70,7 +70,9 @@ namespace BBS.BAXI
         public event PrintTextEventHandler OnPrintText;
         public event LocalModeEventHandler OnLocalMode;
         public event LastFinancialResultEventHandler OnLastFinancialResult;
+#pragma warning disable CS0067 // The stand-in terminal has no library errors to report.
         public event BaxiErrorEventHandler OnError;
+#pragma warning restore CS0067
         public event TLDReceivedHandler OnTLDReceived;
         public event TerminalReadyEventHandler OnTerminalReady;
 
