@@ -31,9 +31,7 @@ namespace PS_Terminal.Tests
         public void SaleWithVatAndCashback()
         {
             using var host = new TerminalHost().Opened();
-            Assert.Equal(1, host.Pay(100.00, vat: 25.00, cashback: 20.00));
-            var reply = host.Reply();
-            Assert.Equal(1, reply.ResponseStatus);
+            var reply = host.Paid(100.00, vat: 25.00, cashback: 20.00);
             Assert.Equal(120.00, reply.ResponseAmount);
             Assert.Contains("PURCHASE+CASHBACK\nAMOUNT   120.00\nPURCHASE 100.00\nVAT      25.00\n", reply.ResponseCustReceiptTxt);
             Assert.Equal("", reply.ResponseStoreReceiptTxt);
@@ -71,9 +69,7 @@ namespace PS_Terminal.Tests
         public void ReversalMakesTheStoreCopyFromTheCustomerReceipt()
         {
             using var host = new TerminalHost().Opened();
-            Assert.Equal(1, host.Pay(10, isReversal: 1));
-            var reply = host.Reply();
-            Assert.Equal(1, reply.ResponseStatus);
+            var reply = host.Paid(10, isReversal: 1);
             Assert.StartsWith("REVERSAL\nAMOUNT   10.00\n", reply.ResponseCustReceiptTxt);
             Assert.Equal(reply.ResponseCustReceiptTxt + "BUTIKK EXSEMPLAR\nBehold kopi", reply.ResponseStoreReceiptTxt);
         }
@@ -84,9 +80,7 @@ namespace PS_Terminal.Tests
             using var host = new TerminalHost().Opened();
             foreach (var (amount, isReversal) in new[] { (50.0, 2), (0.0, 0) })
             {
-                Assert.Equal(1, host.Pay(amount, isReversal: isReversal));
-                var reply = host.Reply();
-                Assert.Equal(1, reply.ResponseStatus);
+                var reply = host.Paid(amount, isReversal: isReversal);
                 Assert.Equal(0, reply.ResponseAmount);
                 Assert.StartsWith("BALANCE INQUIRY\nAMOUNT   0.00\n", reply.ResponseCustReceiptTxt);
             }
@@ -96,9 +90,7 @@ namespace PS_Terminal.Tests
         public void Deposit()
         {
             using var host = new TerminalHost(card: "MasterCard;4;1").Opened();
-            Assert.Equal(1, host.Pay(50, isReversal: 3));
-            var reply = host.Reply();
-            Assert.Equal(1, reply.ResponseStatus);
+            var reply = host.Paid(50, isReversal: 3);
             Assert.Equal(50, reply.ResponseAmount);
             Assert.False(reply.ResponseConfirmSignature);
             Assert.StartsWith("DEPOSIT\n", reply.ResponseCustReceiptTxt);

@@ -61,9 +61,9 @@ namespace PS_Terminal.Tests
         }
 
         /// <summary>Pays and returns the approved reply.</summary>
-        public PP_MessageStruct Paid(double amount, string reference = "R0", string account = "0001")
+        public PP_MessageStruct Paid(double amount, string reference = "R0", int isReversal = 0, string account = "0001", double vat = 0, double cashback = 0)
         {
-            Assert.Equal(1, Pay(amount, reference, account: account));
+            Assert.Equal(1, Pay(amount, reference, isReversal, account, vat, cashback));
             var reply = Reply();
             Assert.Equal(1, reply.ResponseStatus);
             return reply;
