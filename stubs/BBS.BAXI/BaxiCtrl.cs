@@ -2,7 +2,8 @@
 // serves the library and the terminal is a device, so this control acts as one: it answers each
 // request from its own thread after the card is read, and computes every answer from what it was
 // sent. Its settings, read when a request is handled:
-//   BAXI_CARD    "name;issuerId;verificationMethod" of the card presented (unset: VISA, issuer 3, PIN)
+//   BAXI_CARD    "name;issuerId;verificationMethod" of the card presented (unset: VISA, issuer 3, PIN);
+//                read on open too, a value of another form raises OnError and fails the request
 //   BAXI_OFFLINE "1" when the bank host can't be reached
 //   BAXI_HOST    the address reported as HostIpAddress (unset: 127.0.0.1); it never connects anywhere
 using System;
@@ -70,9 +71,7 @@ namespace BBS.BAXI
         public event PrintTextEventHandler OnPrintText;
         public event LocalModeEventHandler OnLocalMode;
         public event LastFinancialResultEventHandler OnLastFinancialResult;
-#pragma warning disable CS0067 // The stand-in terminal has no library errors to report.
         public event BaxiErrorEventHandler OnError;
-#pragma warning restore CS0067
         public event TLDReceivedHandler OnTLDReceived;
         public event TerminalReadyEventHandler OnTerminalReady;
 
@@ -88,6 +87,10 @@ namespace BBS.BAXI
             isOpen = true;
             return Run(() =>
             {
+                if (Card() == null)
+                {
+                    return;
+                }
                 TerminalID = "70000001";
                 HostIpAddress = Setting("BAXI_HOST", "127.0.0.1");
                 TerminalReady = 1;
@@ -196,7 +199,11 @@ namespace BBS.BAXI
 
         private void Transfer(TransferAmountArgs args)
         {
-            string[] card = Setting("BAXI_CARD", "VISA;3;0").Split(';');
+            string[] card = Card();
+            if (card == null)
+            {
+                return;
+            }
             int issuerId = int.Parse(card[1], CultureInfo.InvariantCulture);
             var result = new LocalModeEventArgs
             {
@@ -296,6 +303,24 @@ namespace BBS.BAXI
             OnLocalMode?.Invoke(this, done
                 ? new LocalModeEventArgs { Result = 1, Timestamp = Now() }
                 : new LocalModeEventArgs { Result = 2, RejectionSource = "TERMINAL", RejectionReason = "Nothing to " + (args.AdmCode == 12592 ? "settle" : "report"), Timestamp = Now() });
+        }
+
+        /// <summary>
+        /// The card presented, from BAXI_CARD. A value of another form is the library's own error:
+        /// it raises OnError and ends the request with Result 2, and null is returned.
+        /// </summary>
+        private string[] Card()
+        {
+            string value = Setting("BAXI_CARD", "VISA;3;0");
+            string[] card = value.Split(';');
+            if (card.Length == 3 && card.Skip(1).All(part => int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out _)))
+            {
+                return card;
+            }
+            OnError?.Invoke(this, new BaxiErrorEventArgs { ErrorCode = 1, ErrorString = "BAXI_CARD \"" + value + "\" is not name;issuerId;verificationMethod" });
+            Finish();
+            OnLocalMode?.Invoke(this, new LocalModeEventArgs { Result = 2, RejectionSource = "TERMINAL", RejectionReason = "Card setting can't be read", Timestamp = Now() });
+            return null;
         }
 
         private void Print(string text)

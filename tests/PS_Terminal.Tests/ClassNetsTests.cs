@@ -278,6 +278,19 @@ namespace PS_Terminal.Tests
         }
 
         [Fact]
+        public void TerminalErrorFailsTheOpen()
+        {
+            using var host = new TerminalHost(card: "VISA");
+            Assert.Equal(1, host.Open());
+            string error = host.Next("BAXI Error :").Text;
+            var reply = host.Reply();
+            Assert.Equal(0, reply.ResponseStatus);
+            Assert.StartsWith("*** FAIL To Open Terminal *** \tError: 2 (TERMINAL)", reply.ResponseMessage);
+            Assert.EndsWith(" - " + error, reply.ResponseMessage);
+            Assert.Equal(-1, host.Pay(10));
+        }
+
+        [Fact]
         public void AmountsAreRoundedToHundredths()
         {
             using var host = new TerminalHost().Opened();
