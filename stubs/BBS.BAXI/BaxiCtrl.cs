@@ -180,8 +180,7 @@ namespace BBS.BAXI
                     answer();
                     return;
                 }
-                Finish();
-                OnLocalMode?.Invoke(this, new LocalModeEventArgs { Result = 2, RejectionSource = "TERMINAL", RejectionReason = "Cancelled by operator", Timestamp = Now() });
+                Refuse("Cancelled by operator");
             }) { IsBackground = true }.Start();
             return 1;
         }
@@ -195,6 +194,15 @@ namespace BBS.BAXI
             {
                 inFlight = null;
             }
+        }
+
+        /// <summary>
+        /// Ends the request in flight with Result 2, rejected by the terminal itself.
+        /// </summary>
+        private void Refuse(string reason)
+        {
+            Finish();
+            OnLocalMode?.Invoke(this, new LocalModeEventArgs { Result = 2, RejectionSource = "TERMINAL", RejectionReason = reason, Timestamp = Now() });
         }
 
         private void Transfer(TransferAmountArgs args)
@@ -299,10 +307,13 @@ namespace BBS.BAXI
                     }
                     break;
             }
+            if (!done)
+            {
+                Refuse("Nothing to " + (args.AdmCode == 12592 ? "settle" : "report"));
+                return;
+            }
             Finish();
-            OnLocalMode?.Invoke(this, done
-                ? new LocalModeEventArgs { Result = 1, Timestamp = Now() }
-                : new LocalModeEventArgs { Result = 2, RejectionSource = "TERMINAL", RejectionReason = "Nothing to " + (args.AdmCode == 12592 ? "settle" : "report"), Timestamp = Now() });
+            OnLocalMode?.Invoke(this, new LocalModeEventArgs { Result = 1, Timestamp = Now() });
         }
 
         /// <summary>
@@ -318,8 +329,7 @@ namespace BBS.BAXI
                 return card;
             }
             OnError?.Invoke(this, new BaxiErrorEventArgs { ErrorCode = 1, ErrorString = "BAXI_CARD \"" + value + "\" is not name;issuerId;verificationMethod" });
-            Finish();
-            OnLocalMode?.Invoke(this, new LocalModeEventArgs { Result = 2, RejectionSource = "TERMINAL", RejectionReason = "Card setting can't be read", Timestamp = Now() });
+            Refuse("Card setting can't be read");
             return null;
         }
 
