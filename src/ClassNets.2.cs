@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Timers;
 using BBS.BAXI;
 
@@ -150,11 +151,13 @@ namespace PS_Terminal
         
 
         /// <summary>
-        /// true starts the response timer with LoopNr 1, and false stops it. The timer is created
-        /// only once and then reused.
+        /// true starts the response timer with LoopNr 1 and its first tick 2 seconds away, and
+        /// false stops it. The timer is created only once and then reused. Setting it waits for a
+        /// tick that is running.
         /// </summary>
         private bool InCommingRequest
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {                
                 if (value)
@@ -166,6 +169,7 @@ namespace PS_Terminal
                         timer = new System.Timers.Timer(2000);
                         timer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
                     }
+                    timer.Interval = 2000;
                     timer.Enabled = true;
 
                 }
@@ -324,8 +328,14 @@ namespace PS_Terminal
         /// steps 2 to 4 only ask for a response. At step 5 the dialog is cancelled, about 47
         /// seconds after it opened.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
+            // A tick that comes after the timer was stopped does nothing.
+            if (!timer.Enabled)
+            {
+                return;
+            }
             // The timer is turned off while a tick runs, so ticks cannot overlap, and is turned on
             // again at the end. The cancel path leaves it off.
             timer.Enabled = false;

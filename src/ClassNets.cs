@@ -313,7 +313,8 @@ namespace PS_Terminal
         /// <summary>
         /// Command 888 checks the host mode: -1 means the terminal is closed, 1 means test host, 0
         /// means production host. Command 998 requests the last financial result using the fixed
-        /// operator "0001". Any other command returns -3.
+        /// operator "0001", and returns -2 while another request is in flight. Any other command
+        /// returns -3.
         /// </summary>
         public int ExecuteCommand(int iCommand)
         {
@@ -339,12 +340,18 @@ namespace PS_Terminal
                 {
                     return -1;
                 }
+                if (RunStatus != RunStatusType.TerminalOpen)
+                {
+                    ErrorMessage = "FAIL " + RunStatus.ToString();
+                    return -2;
+                }
                 // The status is set before the call, so that the OnLastFinancialResult and
                 // OnLocalMode replies are routed to the last-transaction handlers.
                 RunStatus = RunStatusType.RequestLastTransaction;
                 
                 if (FailToExecuteBaxiCMD(BAXI.Administration(new AdministrationArgs(12605, "0001")), "LAST TRANSACTION"))
                 {
+                    RunStatus = RunStatusType.TerminalOpen;
                     return 0;
                 }
 
@@ -359,7 +366,8 @@ namespace PS_Terminal
 
         /// <summary>
         /// The parameter for 998 must be "OperID#TxnID", with exactly one '#'. Anything else
-        /// returns -2. The operator ID is stored and kept for all later commands.
+        /// returns -2, as does a request while another is in flight. The operator ID is stored and
+        /// kept for all later commands.
         /// </summary>
         public int ExecuteCommandWithParam(int iCommand, string extraparameter)
         {
@@ -369,6 +377,11 @@ namespace PS_Terminal
                 if (!IsTerminalOpen)
                 {
                     return -1;
+                }
+                if (RunStatus != RunStatusType.TerminalOpen)
+                {
+                    ErrorMessage = "FAIL " + RunStatus.ToString();
+                    return -2;
                 }
 
                 // Detach parameters: OperID, transactionN
@@ -402,6 +415,7 @@ namespace PS_Terminal
                 RunStatus = RunStatusType.RequestLastTransaction;
                 if (FailToExecuteBaxiCMD(BAXI.Administration(new AdministrationArgs(12605, operID)), "LAST TRANSACTION"))
                 {
+                    RunStatus = RunStatusType.TerminalOpen;
                     return 0;
                 }
 
@@ -512,7 +526,7 @@ namespace PS_Terminal
             }
             
             // Is a new payment allowed ?
-            if (RunStatus == RunStatusType.PayInProgress)
+            if (RunStatus > RunStatusType.TerminalOpen)
             {
                 ErrorMessage = "FAIL " + RunStatus.ToString();
                 return -2;
@@ -824,11 +838,16 @@ namespace PS_Terminal
 
         #region BAXI interface
         /// <summary>
-        /// Creates a new control and connects all event handlers. The OnLocalMode and
-        /// OnLastFinancialResult handlers decide what a reply means by looking at RunStatus.
+        /// Creates a new control and connects all event handlers, after disposing a control left
+        /// by an open that failed or is still pending. The OnLocalMode and OnLastFinancialResult
+        /// handlers decide what a reply means by looking at RunStatus.
         /// </summary>
         private void NewBaxiInstance()
         {
+            if (BAXI != null)
+            {
+                BAXI.Dispose();
+            }
             BAXI = new BBS.BAXI.BaxiCtrl();
 
 

@@ -17,6 +17,12 @@ namespace PS_Terminal.Tests
             Assert.Equal(0, host.Terminal.ExecuteCommand(888));
 
             Assert.Equal(-3, new ClassNets().RegisterTerminal("COM3", 9600, 0, ""));
+
+            using var reopened = new TerminalHost();
+            Assert.Equal(1, reopened.Open());
+            Assert.Equal(1, reopened.Terminal.TryStopOngoingProcessAtTimeOut());
+            Assert.Equal(1, reopened.Open());
+            Assert.Equal(reply.ResponseMessage, reopened.Reply().ResponseMessage);
         }
 
         [Fact]
