@@ -127,9 +127,9 @@ namespace PS_Terminal
         private void KillBaxi()
         {
             
-            int generateTarget = GC.GetGeneration(BAXI);
+            int targetGeneration = GC.GetGeneration(BAXI);
             BAXI = null;
-            GC.Collect(generateTarget, GCCollectionMode.Forced);
+            GC.Collect(targetGeneration, GCCollectionMode.Forced);
             GC.WaitForPendingFinalizers();
 
         }
@@ -1872,7 +1872,7 @@ namespace PS_Terminal
             int state = 1;
             sKvitto1 = "";
             sKvitto2 = "";
-            int UheA = 999 ;
+            int rowsToKeep = 999 ;
             foreach (string row in PrintLines)
             {
 
@@ -1880,7 +1880,7 @@ namespace PS_Terminal
                 if (row.StartsWith("####", StringComparison.CurrentCultureIgnoreCase))
                 {
                     state++;
-                    UheA = 999;
+                    rowsToKeep = 999;
                     continue;
                 }
                 
@@ -1900,15 +1900,15 @@ namespace PS_Terminal
                 if (state == 1)  // Pick from first reciept
                 {
                     // After a "RETUR" line, only that line and the next two are kept from the
-                    // first receipt. UheA is reset at the next marker.
+                    // first receipt. rowsToKeep is reset at the next marker.
                     if (row.ToUpper().Contains("RETUR"))
                     {
-                        UheA = 2;  // RETURAVTALE skrive ut 2 ggr
+                        rowsToKeep = 2;  // RETURAVTALE skrive ut 2 ggr
                     }
-                    if (UheA >= 0)
+                    if (rowsToKeep >= 0)
                     {
                         sKvitto1 += row + "\n";
-                        UheA--;
+                        rowsToKeep--;
                     }
 
                 }
