@@ -454,8 +454,7 @@ namespace PS_Terminal
             {
                 IntPtr callbackFunptr = (IntPtr)callbackPointer;
                 // Marshal callbackfunkion 
-                Delegate intf_cbFunptr = Marshal.GetDelegateForFunctionPointer(callbackFunptr, typeof(NativeResponseCallback));
-                m_CommandCallBack = (NativeResponseCallback)intf_cbFunptr;
+                m_CommandCallBack = (NativeResponseCallback)Marshal.GetDelegateForFunctionPointer(callbackFunptr, typeof(NativeResponseCallback));
             }
             else
             {
@@ -1504,7 +1503,7 @@ namespace PS_Terminal
         }
         private void LogAsInfo(string s, CBKMessageType cmd)
         {
-            SendCommandCallBack(cmd, s, (System.IntPtr)0, 0);
+            SendCommandCallBack(cmd, s, IntPtr.Zero, 0);
         }
 
         private void LogAsInfo(string s)
@@ -1536,7 +1535,7 @@ namespace PS_Terminal
 
         private void LogAsDisplayInfo(string s, string sResponseOption)
         {
-            SendCommandCallBack(CBKMessageType.LogToDisplay, s, (System.IntPtr)0, 0, sResponseOption);
+            SendCommandCallBack(CBKMessageType.LogToDisplay, s, IntPtr.Zero, 0, sResponseOption);
         }
         /// <summary>
         /// Also keeps a single-line copy, which GetLastMessage returns for display requests.
